@@ -9,7 +9,7 @@ namespace CamEye.App.Services;
 /// <summary>
 /// Process-wide singletons (DB, settings, recorder) and the app's dialogs.
 /// </summary>
-public sealed class AppServices
+public sealed partial class AppServices
 {
     public AppSettings Settings { get; }
     public Database Db { get; }

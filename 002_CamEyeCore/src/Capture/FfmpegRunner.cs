@@ -6,18 +6,20 @@ public static class FfmpegRunner
 {
     private static string? _cachedPath;
     private static bool _checked;
+    private static string? _cachedFor;
 
     /// <summary>
     /// Locates ffmpeg in precedence order: explicit path, app directory, app/ffmpeg,
     /// app/bin, LocalAppData bootstrap dir, then PATH. Returns null if not found.
-    /// The first result is cached.
+    /// The result is cached for the explicit path it was found with.
     /// </summary>
     public static string? FindFfmpeg(string? explicitPath)
     {
-        // The first result, including null, is cached for the life of the process; later
-        // explicitPath values are ignored. The flags are not locked.
-        if (_checked) return _cachedPath;
+        // The result, including null, is cached while explicitPath stays the same; a new
+        // explicitPath (a path saved in Settings) searches again. The flags are not locked.
+        if (_checked && _cachedFor == explicitPath) return _cachedPath;
         _checked = true;
+        _cachedFor = explicitPath;
 
         var candidates = new List<string?>();
         if (!string.IsNullOrWhiteSpace(explicitPath)) candidates.Add(explicitPath);
