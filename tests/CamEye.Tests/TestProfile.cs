@@ -10,10 +10,11 @@ internal static class TestProfile
 {
     public static readonly string Root = Path.Combine(Path.GetTempPath(), "cameye-tests-" + Environment.ProcessId);
 
+    /// <summary>.NET gives an empty ApplicationData path when the folder does not exist, so it is created.</summary>
     [ModuleInitializer]
     internal static void Init()
     {
-        Directory.CreateDirectory(Root);
+        Directory.CreateDirectory(Path.Combine(Root, ".config"));
         Environment.SetEnvironmentVariable("HOME", Root);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
     }
