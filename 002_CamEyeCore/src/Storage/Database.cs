@@ -59,7 +59,12 @@ public sealed class Database
         return cmd;
     }
 
-    /// <summary>A filter bound as the stored text form: UTC, round-trip format.</summary>
+    /// <summary>
+    /// A time in the stored text form: UTC in round-trip format ending in Z, so that "+00:00" and
+    /// "Z" forms of the same instant compare equal.
+    /// </summary>
+    private static string Iso(string t) => Iso(DateTimeOffset.Parse(t, CultureInfo.InvariantCulture).UtcDateTime);
+
     private static string Iso(DateTime t) =>
         (t.Kind == DateTimeKind.Local ? t.ToUniversalTime() : DateTime.SpecifyKind(t, DateTimeKind.Utc)).ToString("o", CultureInfo.InvariantCulture);
 
@@ -143,7 +148,7 @@ public sealed class Database
             VALUES ($cam, $start, $end, $path, $dur, $size)
             ON CONFLICT(rel_path) DO UPDATE SET camera_id=excluded.camera_id, start_utc=excluded.start_utc,
                 end_utc=excluded.end_utc, duration_sec=excluded.duration_sec, size_bytes=excluded.size_bytes
-            """, ("$cam", seg.CameraId), ("$start", seg.StartUtc), ("$end", seg.EndUtc), ("$path", seg.RelPath),
+            """, ("$cam", seg.CameraId), ("$start", Iso(seg.StartUtc)), ("$end", Iso(seg.EndUtc)), ("$path", seg.RelPath),
             ("$dur", seg.DurationSec), ("$size", seg.SizeBytes));
         cmd.ExecuteNonQuery();
     }
@@ -154,15 +159,16 @@ public sealed class Database
     public long? InsertDetection(DetectionEvent ev)
     {
         using var c = Open();
+        var ts = Iso(ev.TimestampUtc);
         using var find = Command(c, "SELECT id FROM segments WHERE camera_id = $cam AND start_utc <= $ts AND end_utc >= $ts ORDER BY start_utc DESC LIMIT 1",
-            ("$cam", ev.CameraId), ("$ts", ev.TimestampUtc));
+            ("$cam", ev.CameraId), ("$ts", ts));
         var recordingId = find.ExecuteScalar() is long id ? id : (long?)null;
         using var ins = Command(c, """
             INSERT INTO detections (camera_id, camera_name, timestamp_utc, class_name, color, confidence,
                 bbox_x, bbox_y, bbox_w, bbox_h, thumb_rel_path, recording_id)
             VALUES ($cam, $name, $ts, $cls, $color, $conf, $x, $y, $w, $h, $thumb, $rec);
             SELECT last_insert_rowid();
-            """, ("$cam", ev.CameraId), ("$name", ev.CameraName), ("$ts", ev.TimestampUtc), ("$cls", ev.ClassName),
+            """, ("$cam", ev.CameraId), ("$name", ev.CameraName), ("$ts", ts), ("$cls", ev.ClassName),
             ("$color", ev.Color), ("$conf", ev.Confidence), ("$x", ev.BboxX), ("$y", ev.BboxY), ("$w", ev.BboxW),
             ("$h", ev.BboxH), ("$thumb", ev.ThumbRelPath), ("$rec", recordingId));
         ev.Id = (long)ins.ExecuteScalar()!;
