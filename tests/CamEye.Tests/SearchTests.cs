@@ -10,6 +10,7 @@ using Xunit;
 namespace CamEye.Tests;
 
 /// <summary>The Search and Recordings tabs over a database the tests fill, with real MP4 segments.</summary>
+[Collection("profile")]
 public class SearchTests
 {
     private readonly AppServices _svc = AppServices.Create();
@@ -96,7 +97,7 @@ public class SearchTests
         Detect(cam, _day.AddSeconds(100), "person", "", 0.9f);
         var vm = _mw.Search;
         _mw.SelectedTabIndex = 1;
-        vm.SelectedCamera = vm.Cameras.Single(c => c.Id == cam);
+        (vm.SelectedCamera, vm.MinConfidence) = (vm.Cameras.Single(c => c.Id == cam), 0.35);
         await vm.SearchCommand.ExecuteAsync(null);
         Assert.NotNull(vm.Results[1].Thumbnail);
 
