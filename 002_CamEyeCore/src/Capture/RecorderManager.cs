@@ -127,7 +127,9 @@ public sealed class RecorderManager : IDisposable
             if (!_recorders.Remove(camId, out rec)) return;
         }
         var name = rec!.CameraName;
-        rec.StopAsync();
+        // The wait lets ffmpeg close the last segment before it is reconciled; Task.Run keeps it
+        // off the caller's (UI) context, which the awaits inside would otherwise need.
+        Task.Run(rec.StopAsync).Wait();
         // Reconciling after stopping picks up the last segment the recorder left on disk.
         ReconcileSegments(rec);
         SetStatus(camId, name, "stopped");
@@ -143,7 +145,7 @@ public sealed class RecorderManager : IDisposable
         }
         foreach (var r in list)
         {
-            r.StopAsync();
+            Task.Run(r.StopAsync).Wait();
             ReconcileSegments(r);
         }
     }

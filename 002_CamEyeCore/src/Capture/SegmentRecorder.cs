@@ -233,6 +233,7 @@ public sealed class SegmentRecorder : IDisposable
         {
             var psi = new ProcessStartInfo(exe)
             {
+                RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -379,6 +380,9 @@ public sealed class SegmentRecorder : IDisposable
         foreach (var p in new[] { _recorder, _sampler })
         {
             if (p is null) continue;
+            // The recorder is first asked to quit with 'q' on its stdin, so that it writes the open
+            // segment's index; a killed one leaves that MP4 unplayable.
+            if (p == _recorder) { try { p.StandardInput.Write('q'); p.StandardInput.Flush(); p.WaitForExit(3000); } catch { } }
             // Errors are ignored because the process may exit between the check and the kill.
             // Dispose runs regardless.
             try { if (!p.HasExited) { p.Kill(entireProcessTree: true); p.WaitForExit(3000); } } catch { }
