@@ -29,7 +29,7 @@ public sealed partial class RecordingItemViewModel
 
     /// <summary>Plays the segment in the Search tab's player, which brings that tab forward.</summary>
     [RelayCommand]
-    private void Play() => _search.PlaySegment(_seg);
+    private void Play() => _search.PlaySegment(_seg, CameraName);
 
     [RelayCommand]
     private void Open()

@@ -108,11 +108,10 @@ public sealed partial class SearchViewModel : ObservableObject
     }
 
     /// <summary>Plays a segment from its start and asks for the Search tab (the Recordings tab's Play).</summary>
-    public void PlaySegment(RecordingSegment seg)
+    public void PlaySegment(RecordingSegment seg, string cameraName)
     {
         SelectedHit = null;
-        var name = _svc.Db.ListCameras().FirstOrDefault(c => c.Id == seg.CameraId)?.Name ?? $"camera {seg.CameraId}";
-        Play(seg, name, 0);
+        Play(seg, cameraName, 0);
         ShowRequested?.Invoke();
     }
 
