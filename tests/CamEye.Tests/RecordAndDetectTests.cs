@@ -48,11 +48,16 @@ public sealed class RecordAndDetectTests
         using var recorder = new RecorderManager(db, settings);
         recorder.Start(cam);
         var segments = Path.Combine(dir, "recordings", cam.Id.ToString());
-        // Until a detection is stored and a second segment is open, so Stop has one to close.
+        // Until a detection is stored and a closed segment is registered while the camera records,
+        // so a second segment is open and Stop has one to close.
         var deadline = DateTime.UtcNow.AddSeconds(40);
-        while ((db.Search(new SearchFilters()).Count == 0 || !Directory.Exists(segments) || Directory.GetFiles(segments).Length < 2)
+        while ((db.Search(new SearchFilters()).Count == 0 || db.ListSegments(cam.Id, null, null).Count == 0)
                && DateTime.UtcNow < deadline)
             Thread.Sleep(200);
+        var whileRecording = db.ListSegments(cam.Id, null, null).Select(s => s.RelPath).ToList();
+        // The file still being written is the newest one, and it is not registered yet.
+        Assert.NotEmpty(whileRecording);
+        Assert.DoesNotContain(Directory.GetFiles(segments).Max(StringComparer.Ordinal), whileRecording);
         recorder.Stop(cam.Id);
 
         var files = Directory.GetFiles(segments);

@@ -25,6 +25,7 @@ public sealed class RecorderManager : IDisposable
     private readonly SemaphoreSlim _thumbGate = new(1, 1);
     private int _thumbSeq;
     private string? _lastFfmpegError;
+    private readonly Dictionary<long, string> _openSegment = new();
 
     public event Action<CameraStatus>? StatusChanged;
     public event Action<DetectionEvent>? DetectionRaised;
@@ -193,8 +194,8 @@ public sealed class RecorderManager : IDisposable
     public void ReconcileSegments(SegmentRecorder rec)
         => ReconcileSegments(rec.CameraId, rec.SegmentsDir);
 
-    /// <summary>Same as above, for a camera id and its recording folder.</summary>
-    public void ReconcileSegments(long cameraId, string dir)
+    /// <summary>Same as above, for a camera id and its recording folder; <paramref name="open"/>, the file still being written, is left out.</summary>
+    public void ReconcileSegments(long cameraId, string dir, string? open = null)
     {
         try
         {
@@ -204,7 +205,7 @@ public sealed class RecorderManager : IDisposable
             var known = _db.GetSegmentPaths().ToHashSet();
             foreach (var f in Directory.GetFiles(dir, "*.mp4"))
             {
-                if (known.Contains(f)) continue;
+                if (known.Contains(f) || f == open) continue;
                 var fi = new FileInfo(f);
                 // Segment filenames are "yyyyMMdd_HHmmss" in local time (strftime) — recover the
                 // actual start time from the name rather than guessing from the file timestamp.
@@ -242,8 +243,28 @@ public sealed class RecorderManager : IDisposable
         return fallback;
     }
 
+    /// <summary>
+    /// While a camera records, registers the segments ffmpeg has closed: once a newer file appears
+    /// in its folder, every file but that newest one, which is still being written.
+    /// </summary>
+    private void ReconcileClosedSegments(long cameraId, string dir)
+    {
+        try
+        {
+            var newest = Directory.GetFiles(dir, "*.mp4").Max(StringComparer.Ordinal);
+            lock (_lock)
+            {
+                if (newest == null || _openSegment.GetValueOrDefault(cameraId) == newest) return;
+                _openSegment[cameraId] = newest;
+            }
+            ReconcileSegments(cameraId, dir, newest);
+        }
+        catch (IOException) { }
+    }
+
     private void OnSample(CameraConfig cam, SampleFrame f)
     {
+        ReconcileClosedSegments(cam.Id, Path.Combine(_settings.StorageDir, "recordings", cam.Id.ToString()));
         var det = EnsureDetector();
         if (det == null) return;
         IReadOnlyList<DetectionBox> boxes;
