@@ -44,8 +44,9 @@ internal static class Gst
         gst_rtsp_server_set_service(server, port.ToString());
         var factory = gst_rtsp_media_factory_new();
         gst_rtsp_media_factory_set_launch(factory, Launch);
-        // One pipeline for every client, as a camera encodes once.
-        gst_rtsp_media_factory_set_shared(factory, 1);
+        // One pipeline for each client: with a shared one, a client that joins stalls the clients
+        // already connected while the pipeline is set up again, and a real camera doesn't.
+        gst_rtsp_media_factory_set_shared(factory, 0);
         var mounts = gst_rtsp_server_get_mount_points(server);
         gst_rtsp_mount_points_add_factory(mounts, "/stream", factory);
         g_object_unref(mounts);
