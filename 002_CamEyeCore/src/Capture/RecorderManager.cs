@@ -104,7 +104,7 @@ public sealed class RecorderManager : IDisposable
             // empty path.
             var ffprobe = Path.Combine(Path.GetDirectoryName(_ffmpeg!) ?? "", OperatingSystem.IsWindows() ? "ffprobe.exe" : "ffprobe");
             var rec = new SegmentRecorder(cam, _ffmpeg!, File.Exists(ffprobe) ? ffprobe : "", _settings);
-            rec.SampleReady += f => OnSample(cam, f);
+            rec.SampleReady += f => { ReconcileClosedSegments(rec); OnSample(cam, f); };
             rec.StatusChanged += s =>
             {
                 var (state, detail) = SplitStatus(s);
@@ -247,24 +247,23 @@ public sealed class RecorderManager : IDisposable
     /// While a camera records, registers the segments ffmpeg has closed: once a newer file appears
     /// in its folder, every file but that newest one, which is still being written.
     /// </summary>
-    private void ReconcileClosedSegments(long cameraId, string dir)
+    private void ReconcileClosedSegments(SegmentRecorder rec)
     {
         try
         {
-            var newest = Directory.GetFiles(dir, "*.mp4").Max(StringComparer.Ordinal);
+            var newest = Directory.GetFiles(rec.SegmentsDir, "*.mp4").Max(StringComparer.Ordinal);
             lock (_lock)
             {
-                if (newest == null || _openSegment.GetValueOrDefault(cameraId) == newest) return;
-                _openSegment[cameraId] = newest;
+                if (newest == null || _openSegment.GetValueOrDefault(rec.CameraId) == newest) return;
+                _openSegment[rec.CameraId] = newest;
             }
-            ReconcileSegments(cameraId, dir, newest);
+            ReconcileSegments(rec.CameraId, rec.SegmentsDir, newest);
         }
         catch (IOException) { }
     }
 
     private void OnSample(CameraConfig cam, SampleFrame f)
     {
-        ReconcileClosedSegments(cam.Id, Path.Combine(_settings.StorageDir, "recordings", cam.Id.ToString()));
         var det = EnsureDetector();
         if (det == null) return;
         IReadOnlyList<DetectionBox> boxes;
