@@ -132,24 +132,25 @@ public sealed class SegmentPlayer : IDisposable
 
     private Process Spawn()
     {
-        var psi = new ProcessStartInfo(_ffmpeg)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
         // -re paces the reading at the file's own rate; -ss before -i seeks the input, so the
         // output starts at the position and the fps filter counts frames from there.
-        foreach (var a in new[]
-                 {
-                     "-nostdin", "-hide_banner", "-loglevel", "error", "-re",
-                     "-ss", _offset.ToString("0.###", CultureInfo.InvariantCulture), "-i", FilePath, "-an",
-                     "-vf", $"fps={_fps},scale=854:-2", "-f", "image2pipe", "-c:v", "mjpeg", "-q:v", "3", "-",
-                 })
-            psi.ArgumentList.Add(a);
+        var psi = StartInfo(_ffmpeg,
+        [
+            "-nostdin", "-hide_banner", "-loglevel", "error", "-re",
+            "-ss", _offset.ToString("0.###", CultureInfo.InvariantCulture), "-i", FilePath, "-an",
+            "-vf", $"fps={_fps},scale=854:-2", "-f", "image2pipe", "-c:v", "mjpeg", "-q:v", "3", "-",
+        ]);
         return Process.Start(psi) ?? throw new InvalidOperationException("failed to start ffmpeg");
     }
+
+    /// <summary>An ffmpeg run with <paramref name="args"/>, its output and errors read by the caller.</summary>
+    private static ProcessStartInfo StartInfo(string ffmpeg, IEnumerable<string> args) => new(ffmpeg, args)
+    {
+        RedirectStandardOutput = true,
+        RedirectStandardError = true,
+        UseShellExecute = false,
+        CreateNoWindow = true,
+    };
 
     /// <summary>
     /// Copies <paramref name="seconds"/> of <paramref name="source"/> from <paramref name="fromSec"/>
@@ -157,23 +158,15 @@ public sealed class SegmentPlayer : IDisposable
     /// </summary>
     public static string? ExtractClip(string ffmpeg, string source, double fromSec, double seconds, string dest)
     {
-        var psi = new ProcessStartInfo(ffmpeg)
-        {
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            UseShellExecute = false,
-            CreateNoWindow = true,
-        };
         // A stream copy cuts at the keyframe at or before the start, so the clip can begin a
         // little early.
-        foreach (var a in new[]
-                 {
-                     "-nostdin", "-hide_banner", "-loglevel", "error", "-y",
-                     "-ss", fromSec.ToString("0.###", CultureInfo.InvariantCulture), "-i", source,
-                     "-t", seconds.ToString("0.###", CultureInfo.InvariantCulture),
-                     "-c", "copy", "-avoid_negative_ts", "make_zero", dest,
-                 })
-            psi.ArgumentList.Add(a);
+        var psi = StartInfo(ffmpeg,
+        [
+            "-nostdin", "-hide_banner", "-loglevel", "error", "-y",
+            "-ss", fromSec.ToString("0.###", CultureInfo.InvariantCulture), "-i", source,
+            "-t", seconds.ToString("0.###", CultureInfo.InvariantCulture),
+            "-c", "copy", "-avoid_negative_ts", "make_zero", dest,
+        ]);
         try
         {
             using var p = Process.Start(psi);
