@@ -31,8 +31,15 @@ public sealed partial class RecordingsViewModel : ObservableObject
     /// <summary>Reload the camera list and default the range to the last 24h.</summary>
     public void Refresh()
     {
-        // The id is read before the list is cleared so the user's camera choice survives the reload.
-        SelectedCamera = CamEyeFilter.Reload(Cameras, _svc.Db.ListCameras(), SelectedCamera?.Id);
+        // Remembered before Cameras.Clear() so the user's camera choice survives the reload; it
+        // falls back to "All cameras" if that camera no longer exists.
+        var prevId = SelectedCamera?.Id;
+        Cameras.Clear();
+        // The null-Id entry is always at index 0 and means no camera filter.
+        Cameras.Add(new CamEyeFilter(null, "All cameras"));
+        foreach (var cam in _svc.Db.ListCameras())
+            Cameras.Add(new CamEyeFilter(cam.Id, cam.Name));
+        SelectedCamera = Cameras.FirstOrDefault(c => c.Id == prevId) ?? Cameras[0];
 
         // ??= keeps a range the user already picked; only the first refresh gets the default of
         // now minus one day.

@@ -54,7 +54,13 @@ public sealed partial class SearchViewModel : ObservableObject
     /// <summary>Reload the camera list, keeping the chosen camera while it exists.</summary>
     public void Refresh()
     {
-        SelectedCamera = CamEyeFilter.Reload(Cameras, _svc.Db.ListCameras(), SelectedCamera?.Id);
+        var prevId = SelectedCamera?.Id;
+        Cameras.Clear();
+        // The null-Id entry is always at index 0 and means no camera filter.
+        Cameras.Add(new CamEyeFilter(null, "All cameras"));
+        foreach (var cam in _svc.Db.ListCameras())
+            Cameras.Add(new CamEyeFilter(cam.Id, cam.Name));
+        SelectedCamera = Cameras.FirstOrDefault(c => c.Id == prevId) ?? Cameras[0];
     }
 
     [RelayCommand]
