@@ -1,16 +1,35 @@
 using CamEye.Core.Detection;
 using CamEye.Stubs;
+using Google.Protobuf;
+using Onnx;
 using Xunit;
 
 namespace CamEye.Tests;
 
 public sealed class DetectionTests
 {
-    [Fact]
-    public void DetectorFindsTheCarInFrameSpace()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void DetectorFindsTheCarInFrameSpace(bool dynamicAnchors)
     {
         var model = Path.Combine(TestProfile.NewDir("model"), "yolov5n.onnx");
         StandInModel.Write(model);
+        if (dynamicAnchors)
+        {
+            // Every row is picked again through indices found at run time, so the output metadata
+            // says -1 for the row count, as for a model exported with dynamic axes.
+            var proto = ModelProto.Parser.ParseFrom(File.ReadAllBytes(model));
+            var g = proto.Graph;
+            g.Node.Last().Output[0] = "all";
+            g.Initializer.Add(new TensorProto { Name = "rowAxis", DataType = (int)TensorProto.Types.DataType.Int64, Int64Data = { 1 } });
+            g.Node.Add(new NodeProto { OpType = "Add", Input = { "count", "c1" }, Output = { "nonZero" } });
+            g.Node.Add(new NodeProto { OpType = "NonZero", Input = { "nonZero" }, Output = { "at" } });
+            g.Node.Add(new NodeProto { OpType = "Gather", Input = { "at", "rowAxis" }, Output = { "rowsAt" } });
+            g.Node.Add(new NodeProto { OpType = "Gather", Input = { "all", "rowsAt" }, Output = { "output0" }, Attribute = { new AttributeProto { Name = "axis", Type = AttributeProto.Types.AttributeType.Int, I = 1 } } });
+            g.Output[0].Type.TensorType.Shape.Dim[1] = new TensorShapeProto.Types.Dimension { DimParam = "anchors" };
+            File.WriteAllBytes(model, proto.ToByteArray());
+        }
         using var det = new YoloDetector(model);
         // A dark blue 1280x720 frame (BGR 16,0,0) with a red rectangle (BGR 16,0,200) at 300,200 of 240x120.
         var bgr = new byte[1280 * 720 * 3];
@@ -54,6 +73,16 @@ public sealed class DetectionTests
         var box = Assert.Single(YoloDetector.Decode(data, dims, 0.5f, 0, 140, 1280, 720, 0.35f));
         Assert.Equal(("car", 540f, 310f, 200f, 100f), (box.ClassName, box.X, box.Y, box.Width, box.Height));
         Assert.Equal(0.72f, box.Confidence, 4);
+    }
+
+    [Fact]
+    public void DecodeTrimsABoxCutByTheFrameEdgeToWhatIsInside()
+    {
+        // A car at cx 10, cy 5 of 40x20: 10 px of it lie left of the frame and 5 px above it.
+        var data = new float[84];
+        (data[0], data[1], data[2], data[3], data[4 + 2]) = (10f, 5f, 40f, 20f, 0.9f);
+        var box = Assert.Single(YoloDetector.Decode(data, [1, 84], 1f, 0, 0, 640, 480, 0.35f));
+        Assert.Equal((0f, 0f, 30f, 15f), (box.X, box.Y, box.Width, box.Height));
     }
 
     [Fact]

@@ -53,7 +53,8 @@ public partial class PreviewWindow : Window
         };
         _timer.Start();
 
-        Closing += (_, _) => { _timer.Stop(); _stream?.Dispose(); };
+        // _started is set too, so a lookup that ends after the close opens no stream.
+        Closing += (_, _) => { _started = true; _timer.Stop(); _stream?.Dispose(); };
         _ = StartAsync(cam);
     }
 
@@ -107,7 +108,7 @@ public partial class PreviewWindow : Window
 
     private void OpenStream(string ffmpeg, string url, string transport)
     {
-        // This guard makes the stream open at most once per window.
+        // This guard makes the stream open at most once per window, and never once it is closing.
         if (_started || _svc is null) return;
         _started = true;
         _stream = new PreviewStream(ffmpeg, url, _svc.Settings.PreviewFps, transport);

@@ -11,13 +11,13 @@ public static class FfmpegRunner
     /// <summary>
     /// Locates ffmpeg in precedence order: explicit path, app directory, app/ffmpeg,
     /// app/bin, LocalAppData bootstrap dir, then PATH. Returns null if not found.
-    /// The result is cached for the explicit path it was found with.
+    /// A found path is cached for the explicit path it was found with.
     /// </summary>
     public static string? FindFfmpeg(string? explicitPath)
     {
-        // The result, including null, is cached while explicitPath stays the same; a new
-        // explicitPath (a path saved in Settings) searches again. The flags are not locked.
-        if (_checked && _cachedFor == explicitPath) return _cachedPath;
+        // A found path is cached while explicitPath stays the same; a new explicitPath (a path
+        // saved in Settings) or an earlier miss searches again. The flags are not locked.
+        if (_checked && _cachedFor == explicitPath && _cachedPath != null) return _cachedPath;
         _checked = true;
         _cachedFor = explicitPath;
 

@@ -13,6 +13,8 @@ public sealed class PreviewStream : IDisposable
     private readonly int _fps;
     private readonly string _transport;
     private readonly CancellationTokenSource _cts = new();
+    /// <summary>Taken once, so the loop can still read it after Dispose has disposed <see cref="_cts"/>.</summary>
+    private readonly CancellationToken _token;
     private readonly JpegFrameParser _parser = new();
     private readonly object _errLock = new();
     private readonly Queue<string> _stderrTail = new();
@@ -41,6 +43,7 @@ public sealed class PreviewStream : IDisposable
         // Frame rate is clamped to 1..30 before it goes into the ffmpeg fps filter.
         _fps = Math.Clamp(fps, 1, 30);
         _transport = transport;
+        _token = _cts.Token;
     }
 
     /// <summary>JPEG frame bytes; handler must not block (dispatch to UI).</summary>
@@ -70,8 +73,8 @@ public sealed class PreviewStream : IDisposable
                 lock (_errLock) _stderrTail.Clear();
                 p = Spawn();
                 _process = p;
-                // A failed spawn waits 2 s and retries until cancelled.
-                if (p is null) { Error("failed to start ffmpeg"); await DelayOrFail(2000); continue; }
+                // A failed spawn waits 2 s and retries until cancelled; the cause Spawn recorded is kept.
+                if (p is null) { Error("failed to start ffmpeg: " + LastError); await DelayOrFail(2000); continue; }
 
                 using var watchdog = new CancellationTokenSource();
                 var watch = Task.Run(() => WatchStallAsync(p, watchdog.Token));
@@ -93,6 +96,8 @@ public sealed class PreviewStream : IDisposable
                 {
                     Error(string.IsNullOrEmpty(diag) ? "no video (ffmpeg exited)" : diag);
                     Status("error: " + LastError);
+                    // The retry gets its own 12 s too, however long ago the stream was started.
+                    LastFrameAt = DateTime.UtcNow;
                 }
                 else
                 {
@@ -118,7 +123,7 @@ public sealed class PreviewStream : IDisposable
             {
                 Error(ex.Message);
                 Status("error: " + ex.Message);
-                try { await Task.Delay(2000, _cts.Token); } catch (OperationCanceledException) { break; }
+                try { await Task.Delay(2000, _token); } catch (OperationCanceledException) { break; }
             }
             finally
             {
@@ -139,7 +144,7 @@ public sealed class PreviewStream : IDisposable
         {
             while (!_cts.IsCancellationRequested)
             {
-                var n = await stream.ReadAsync(buf.AsMemory(0, buf.Length), _cts.Token);
+                var n = await stream.ReadAsync(buf.AsMemory(0, buf.Length), _token);
                 if (n == 0) return;
                 foreach (var frame in _parser.Push(buf.AsSpan(0, n)))
                 {
@@ -202,7 +207,7 @@ public sealed class PreviewStream : IDisposable
             var p = Process.Start(psi);
             // Stderr has to be drained at all times, or a full pipe would block ffmpeg; the drain
             // also feeds the diagnostic tail.
-            if (p is not null) _ = DrainStderrAsync(p.StandardError.BaseStream, _cts.Token);
+            if (p is not null) _ = DrainStderrAsync(p.StandardError.BaseStream, _token);
             return p;
         }
         catch (Exception ex)
@@ -237,7 +242,7 @@ public sealed class PreviewStream : IDisposable
 
     private async Task DelayOrFail(int ms)
     {
-        try { await Task.Delay(ms, _cts.Token); } catch (OperationCanceledException) { }
+        try { await Task.Delay(ms, _token); } catch (OperationCanceledException) { }
     }
 
     private static void Kill(Process? p)

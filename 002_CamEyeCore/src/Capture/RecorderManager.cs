@@ -74,7 +74,10 @@ public sealed class RecorderManager : IDisposable
                 return null;
             }
             // A thread count of zero or less is passed as null.
-            _detector = new YoloDetector(modelPath, _settings.OnnxThreads > 0 ? _settings.OnnxThreads : null);
+            var loaded = new YoloDetector(modelPath, _settings.OnnxThreads > 0 ? _settings.OnnxThreads : null);
+            // Cameras whose first samples arrive together may each load one; the first one stored
+            // is kept and the others are released.
+            if (Interlocked.CompareExchange(ref _detector, loaded, null) != null) loaded.Dispose();
             return _detector;
         }
         catch (Exception ex)
@@ -133,6 +136,7 @@ public sealed class RecorderManager : IDisposable
         Task.Run(rec.StopAsync).Wait();
         // Reconciling after stopping picks up the last segment the recorder left on disk.
         ReconcileSegments(rec);
+        rec.Dispose();
         SetStatus(camId, name, "stopped");
     }
 
@@ -148,6 +152,7 @@ public sealed class RecorderManager : IDisposable
         {
             Task.Run(r.StopAsync).Wait();
             ReconcileSegments(r);
+            r.Dispose();
         }
     }
 
@@ -164,7 +169,9 @@ public sealed class RecorderManager : IDisposable
     public void ResetPathsAndModel()
     {
         _ffmpeg = null;
-        lock (_lock) { _detector?.Dispose(); _detector = null; }
+        YoloDetector? old;
+        lock (_lock) { old = _detector; _detector = null; }
+        if (old != null) lock (old) old.Dispose();
         _lastFfmpegError = null;
     }
 
@@ -267,7 +274,9 @@ public sealed class RecorderManager : IDisposable
         var det = EnsureDetector();
         if (det == null) return;
         IReadOnlyList<DetectionBox> boxes;
-        try { boxes = det.Detect(f.Bgr, f.Width, f.Height, _settings.ConfidenceThreshold, 0.45f); }
+        // The detector is locked while it runs, and one that ResetPathsAndModel has let go is not
+        // run, so it is not disposed under another thread.
+        try { lock (det) { if (det != _detector) return; boxes = det.Detect(f.Bgr, f.Width, f.Height, _settings.ConfidenceThreshold, 0.45f); } }
         catch (Exception ex) { SetStatus(cam.Id, cam.Name, "error", "detection: " + ex.Message); return; }
         if (boxes.Count == 0) return;
 
@@ -337,7 +346,8 @@ public sealed class RecorderManager : IDisposable
         var outPath = Path.Combine(dir, name);
 
         // This allows only one thumbnail ffmpeg process at a time, across all cameras.
-        _thumbGate.Wait();
+        // A gate already disposed by Dispose means the manager is closing, and no thumbnail is made.
+        try { _thumbGate.Wait(); } catch (ObjectDisposedException) { return null; }
         try
         {
             var psi = new ProcessStartInfo(_ffmpeg)
@@ -371,8 +381,8 @@ public sealed class RecorderManager : IDisposable
 
     public void Dispose()
     {
-        // StopAll empties the recorder map first, so the loop below only sees recorders started
-        // after that point.
+        // StopAll empties the recorder map first and disposes what it stopped, so the loop below
+        // only sees recorders started after that point.
         StopAll();
         _thumbGate.Dispose();
         lock (_lock)

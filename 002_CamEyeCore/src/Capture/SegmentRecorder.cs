@@ -21,6 +21,8 @@ public sealed class SegmentRecorder : IDisposable
     private int _width, _height;
 
     private readonly CancellationTokenSource _cts = new();
+    /// <summary>Taken once, so the loop can still read it after Dispose has disposed <see cref="_cts"/>.</summary>
+    private readonly CancellationToken _token;
     private Task? _loop;
     private volatile bool _running;
     private long _samples;
@@ -37,6 +39,7 @@ public sealed class SegmentRecorder : IDisposable
     public SegmentRecorder(CameraConfig cam, string ffmpeg, string ffprobe, AppSettings settings)
     {
         _cam = cam; _ffmpeg = ffmpeg; _ffprobe = ffprobe; _settings = settings;
+        _token = _cts.Token;
     }
 
     public string CameraName => _cam.Name;
@@ -76,7 +79,6 @@ public sealed class SegmentRecorder : IDisposable
             {
                 StartProcesses();
                 Status("connecting…");
-                failCount = 0;
 
                 // Done when ANY process exits OR samples stall OR no samples
                 // arrive (camera offline). All mean: tear down, reconnect.
@@ -97,6 +99,7 @@ public sealed class SegmentRecorder : IDisposable
                 else
                 {
                     Status("reconnecting" + (string.IsNullOrEmpty(detail) ? "" : " (" + detail + ")"));
+                    failCount = 0;
                     // _samples is never reset, so the stall check runs straight away on the next
                     // connection. Without a fresh timestamp, the old one would trip the stall
                     // limit at once.
@@ -122,7 +125,7 @@ public sealed class SegmentRecorder : IDisposable
     /// <summary>Sleep between retries but stop promptly when cancellation is requested.</summary>
     private async Task DelayOrFail(int seconds)
     {
-        try { await Task.Delay(TimeSpan.FromSeconds(seconds), _cts.Token); }
+        try { await Task.Delay(TimeSpan.FromSeconds(seconds), _token); }
         catch (OperationCanceledException) { }
     }
 
@@ -143,7 +146,7 @@ public sealed class SegmentRecorder : IDisposable
         {
             // ContinueWith swallows the cancellation exception, so the flag check below ends the
             // loop instead of an exception.
-            await Task.Delay(2000, _cts.Token).ContinueWith(_ => { }, CancellationToken.None);
+            await Task.Delay(2000, _token).ContinueWith(_ => { }, CancellationToken.None);
             if (_cts.IsCancellationRequested) return;
 
             if (_samples == 0)
@@ -224,7 +227,7 @@ public sealed class SegmentRecorder : IDisposable
         // The buffer holds exactly one BGR24 frame (3 bytes per pixel), e.g. 640x360 gives 691,200
         // bytes. The reader depends on this matching the sampler's output size, or frames would be
         // split at the wrong places.
-        _ = ReadSamplerAsync(_sampler, sampW * sampH * 3, sampW, sampH, _cts.Token);
+        _ = ReadSamplerAsync(_sampler, sampW * sampH * 3, sampW, sampH, _token);
     }
 
     private Process? Spawn(string exe, List<string> args, Queue<string> tail)
@@ -243,7 +246,7 @@ public sealed class SegmentRecorder : IDisposable
             var p = Process.Start(psi);
             // Reading stderr continuously also stops ffmpeg from blocking on a full stderr pipe.
             if (p != null)
-                _ = DrainAsync(p.StandardError.BaseStream, tail, _cts.Token);   // keep the tail for the failure message
+                _ = DrainAsync(p.StandardError.BaseStream, tail, _token);   // keep the tail for the failure message
             return p;
         }
         catch (Exception ex) { lock (_errLock) tail.Enqueue(ex.Message); return null; }

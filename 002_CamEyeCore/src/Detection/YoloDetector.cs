@@ -25,15 +25,15 @@ public sealed class YoloDetector : IDisposable
 
     public YoloDetector(string modelPath, int? threads = null)
     {
-        var so = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
+        using var so = new SessionOptions { GraphOptimizationLevel = GraphOptimizationLevel.ORT_ENABLE_ALL };
         // A null or non-positive thread count leaves the runtime's default intra-op thread count
         // in place.
         if (threads > 0) so.IntraOpNumThreads = threads.Value;
         _session = new InferenceSession(modelPath, so);
         _inputName = _session.InputMetadata.Keys.First();
         _inputDtype = _session.InputMetadata[_inputName].ElementDataType;
-        // Output dimensions are read once from metadata and passed to Decode for every frame, so
-        // Decode trusts this shape rather than the tensor returned by Run.
+        // Output dimensions are read once from metadata; a model exported with dynamic axes reports
+        // -1 there, so Detect decodes with the shape of the tensor that Run returns.
         _outputShape = _session.OutputMetadata.Values.First().Dimensions.ToArray();
         ModelPath = Path.GetFullPath(modelPath);
     }
@@ -85,10 +85,11 @@ public sealed class YoloDetector : IDisposable
 
         var tensor = new DenseTensor<float>(input, [1, 3, InputSize, InputSize]);
         using var results = _session.Run([NamedOnnxValue.CreateFromTensor(_inputName, tensor)]);
-        // Only the first output is decoded, and its layout must match _outputShape.
-        var data = results.First().AsTensor<float>().ToArray();
+        // Only the first output is decoded, in the layout Run gave it.
+        var output = results.First().AsTensor<float>();
+        var data = output.ToArray();
 
-        return Decode(data, _outputShape, scale, padX, padY, width, height,
+        return Decode(data, output.Dimensions, scale, padX, padY, width, height,
                       minConfidence, iouThreshold);
     }
 
@@ -139,11 +140,12 @@ public sealed class YoloDetector : IDisposable
             float w = p2 / scale, h = p3 / scale;
             // The centre is converted to the top-left corner and clamped into the frame before the
             // size is trimmed.
-            x1 = Math.Clamp(x1 - w / 2, 0, frameWidth);
-            y1 = Math.Clamp(y1 - h / 2, 0, frameHeight);
-            // clamp size to image bounds
-            w = Math.Min(w, frameWidth - x1);
-            h = Math.Min(h, frameHeight - y1);
+            float left = x1 - w / 2, top = y1 - h / 2;
+            x1 = Math.Clamp(left, 0, frameWidth);
+            y1 = Math.Clamp(top, 0, frameHeight);
+            // clamp size to image bounds; a corner moved in by the clamp keeps the far edge in place
+            w = Math.Min(left + w, frameWidth) - x1;
+            h = Math.Min(top + h, frameHeight) - y1;
             // Boxes 2 px or narrower after clamping are dropped as degenerate.
             if (w <= 2 || h <= 2) continue;
 
