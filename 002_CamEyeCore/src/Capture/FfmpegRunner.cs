@@ -5,7 +5,6 @@ namespace CamEye.Core.Capture;
 public static class FfmpegRunner
 {
     private static string? _cachedPath;
-    private static bool _checked;
     private static string? _cachedFor;
 
     /// <summary>
@@ -16,9 +15,8 @@ public static class FfmpegRunner
     public static string? FindFfmpeg(string? explicitPath)
     {
         // A found path is cached while explicitPath stays the same; a new explicitPath (a path
-        // saved in Settings) or an earlier miss searches again. The flags are not locked.
-        if (_checked && _cachedFor == explicitPath && _cachedPath != null) return _cachedPath;
-        _checked = true;
+        // saved in Settings) or an earlier miss searches again. The fields are not locked.
+        if (_cachedPath != null && _cachedFor == explicitPath) return _cachedPath;
         _cachedFor = explicitPath;
 
         var candidates = new List<string?>();

@@ -90,22 +90,21 @@ public sealed class PreviewStream : IDisposable
                 // single frame, that's almost always a bad source — surface the
                 // diagnostic.
                 var diag = Tail();
+                // Gives the new process a fresh 12 s before the watchdog counts it as stalled, however
+                // long ago the stream was started or its last frame came.
+                LastFrameAt = DateTime.UtcNow;
                 // FramesDelivered is never reset, so after the first frame every failure takes the
                 // reconnect branch.
                 if (FramesDelivered == 0)
                 {
                     Error(string.IsNullOrEmpty(diag) ? "no video (ffmpeg exited)" : diag);
                     Status("error: " + LastError);
-                    // The retry gets its own 12 s too, however long ago the stream was started.
-                    LastFrameAt = DateTime.UtcNow;
                 }
                 else
                 {
                     // Drops partial frame bytes from the old process so they cannot join with
                     // output from the new one.
                     _parser.Reset();
-                    // Gives the new process a fresh 12 s before the watchdog counts it as stalled.
-                    LastFrameAt = DateTime.UtcNow;
                     if (string.IsNullOrEmpty(diag))
                     {
                         Status("reconnecting…");

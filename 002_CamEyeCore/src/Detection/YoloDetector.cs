@@ -21,7 +21,6 @@ public sealed class YoloDetector : IDisposable
     private readonly InferenceSession _session;
     private readonly string _inputName;
     private readonly TensorElementType _inputDtype;
-    private readonly int[] _outputShape;
 
     public YoloDetector(string modelPath, int? threads = null)
     {
@@ -32,9 +31,6 @@ public sealed class YoloDetector : IDisposable
         _session = new InferenceSession(modelPath, so);
         _inputName = _session.InputMetadata.Keys.First();
         _inputDtype = _session.InputMetadata[_inputName].ElementDataType;
-        // Output dimensions are read once from metadata; a model exported with dynamic axes reports
-        // -1 there, so Detect decodes with the shape of the tensor that Run returns.
-        _outputShape = _session.OutputMetadata.Values.First().Dimensions.ToArray();
         ModelPath = Path.GetFullPath(modelPath);
     }
 
@@ -85,7 +81,8 @@ public sealed class YoloDetector : IDisposable
 
         var tensor = new DenseTensor<float>(input, [1, 3, InputSize, InputSize]);
         using var results = _session.Run([NamedOnnxValue.CreateFromTensor(_inputName, tensor)]);
-        // Only the first output is decoded, in the layout Run gave it.
+        // Only the first output is decoded, in the shape Run gave it: a model exported with dynamic
+        // axes reports -1 for the anchor count in its metadata.
         var output = results.First().AsTensor<float>();
         var data = output.ToArray();
 
