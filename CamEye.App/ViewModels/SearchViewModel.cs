@@ -121,7 +121,7 @@ public sealed partial class SearchViewModel : ObservableObject
         var ff = _svc.Recorder.EnsureFfmpeg();
         if (ff is null)
         {
-            PreviewStatus = _svc.Recorder.LastFfmpegError ?? "ffmpeg not found";
+            PreviewStatus = _svc.Recorder.LastError ?? "ffmpeg not found";
             return;
         }
         _segment = seg;
@@ -191,7 +191,7 @@ public sealed partial class SearchViewModel : ObservableObject
         var ff = _svc.Recorder.EnsureFfmpeg();
         if (ff is null)
         {
-            PreviewStatus = _svc.Recorder.LastFfmpegError ?? "ffmpeg not found";
+            PreviewStatus = _svc.Recorder.LastError ?? "ffmpeg not found";
             return;
         }
         // Pausing holds the position the clip is cut around and keeps the result on screen.

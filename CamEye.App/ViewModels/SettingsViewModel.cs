@@ -65,7 +65,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         var lines = new List<string>();
         if (_svc.Recorder.EnsureFfmpeg() is null)
         {
-            lines.Add(_svc.Recorder.LastFfmpegError ?? "ffmpeg not found");
+            lines.Add(_svc.Recorder.LastError ?? "ffmpeg not found");
         }
         else
         {
@@ -74,7 +74,7 @@ public sealed partial class SettingsViewModel : ObservableObject
 
         if (_svc.Recorder.EnsureDetector() is null)
         {
-            lines.Add(_svc.Recorder.LastFfmpegError ?? "model not loaded");
+            lines.Add(_svc.Recorder.LastError ?? "model not loaded");
         }
         else
         {

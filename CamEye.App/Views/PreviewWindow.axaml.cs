@@ -67,7 +67,7 @@ public partial class PreviewWindow : Window
         try
         {
             var ff = svc.Recorder.EnsureFfmpeg();
-            if (ff is null) { vm.Status = svc.Recorder.LastFfmpegError ?? "ffmpeg not found"; return; }
+            if (ff is null) { vm.Status = svc.Recorder.LastError ?? "ffmpeg not found"; return; }
 
             var url = cam.Url;
             if (url.StartsWith("http", StringComparison.OrdinalIgnoreCase))

@@ -24,7 +24,7 @@ public sealed class RecorderManager : IDisposable
     private string? _ffmpeg;
     private readonly SemaphoreSlim _thumbGate = new(1, 1);
     private int _thumbSeq;
-    private string? _lastFfmpegError;
+    private string? _lastError;
     private readonly Dictionary<long, string> _openSegment = new();
 
     public event Action<CameraStatus>? StatusChanged;
@@ -36,7 +36,8 @@ public sealed class RecorderManager : IDisposable
         _settings = settings;
     }
 
-    public string? LastFfmpegError => _lastFfmpegError;
+    /// <summary>Why the last EnsureFfmpeg or EnsureDetector call gave null.</summary>
+    public string? LastError => _lastError;
 
     public string? EnsureFfmpeg()
     {
@@ -45,7 +46,7 @@ public sealed class RecorderManager : IDisposable
         _ffmpeg = FfmpegRunner.FindFfmpeg(_settings.FfmpegPath);
         if (_ffmpeg == null)
         {
-            _lastFfmpegError = "ffmpeg not found — install it or set its path in Settings.";
+            _lastError = "ffmpeg not found — install it or set its path in Settings.";
             return null;
         }
         var version = FfmpegRunner.Version(_ffmpeg);
@@ -69,7 +70,7 @@ public sealed class RecorderManager : IDisposable
             }
             if (string.IsNullOrWhiteSpace(modelPath) || !File.Exists(modelPath))
             {
-                _lastFfmpegError =
+                _lastError =
                     $"detection model not found — place yolov5n.onnx in models/ next to the app or set its path in Settings. (searched: '{modelPath}')";
                 return null;
             }
@@ -82,7 +83,7 @@ public sealed class RecorderManager : IDisposable
         }
         catch (Exception ex)
         {
-            _lastFfmpegError = "failed to load detection model: " + ex.Message;
+            _lastError = "failed to load detection model: " + ex.Message;
             return null;
         }
     }
@@ -100,7 +101,7 @@ public sealed class RecorderManager : IDisposable
             if (_recorders.ContainsKey(cam.Id)) return;
             if (EnsureFfmpeg() == null)
             {
-                SetStatus(cam.Id, cam.Name, "error", _lastFfmpegError ?? "ffmpeg missing");
+                SetStatus(cam.Id, cam.Name, "error", _lastError ?? "ffmpeg missing");
                 return;
             }
             // ffprobe is looked for beside ffmpeg. When it is not there, the recorder gets an
@@ -172,7 +173,7 @@ public sealed class RecorderManager : IDisposable
         YoloDetector? old;
         lock (_lock) { old = _detector; _detector = null; }
         if (old != null) lock (old) old.Dispose();
-        _lastFfmpegError = null;
+        _lastError = null;
     }
 
     private static (string state, string detail) SplitStatus(string s)
