@@ -85,7 +85,7 @@ public sealed class SegmentRecorder : IDisposable
                 await Task.WhenAny(
                     SpawnExitTask(_recorder!),
                     SpawnExitTask(_sampler!),
-                    WaitForFirstSampleAsync());
+                    WatchStallAsync());
                 StopProcesses();
 
                 var detail = FailureDetail();
@@ -137,7 +137,7 @@ public sealed class SegmentRecorder : IDisposable
         try { p.WaitForExit(); return p.ExitCode; } catch { return -1; }
     });
 
-    private async Task WaitForFirstSampleAsync()
+    private async Task WatchStallAsync()
     {
         var interval = Math.Max(1, _settings.SampleIntervalSec);
         // The stall limit is four sample intervals plus 20 s, e.g. an interval of 5 s gives 40 s.
