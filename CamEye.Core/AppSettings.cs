@@ -16,8 +16,6 @@ public sealed class AppSettings
         // starts empty and does not fall back to this value by itself.
         get
         {
-            if (!OperatingSystem.IsWindows())
-                return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "CamEye");
             // This yields the CamEye folder directly under the user profile, not under the roaming
             // AppData folder where SettingsPath puts settings.json. If GetFolderPath returns an
             // empty string, Path.Combine gives the relative path "CamEye", which resolves against
