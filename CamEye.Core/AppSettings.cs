@@ -28,13 +28,13 @@ public sealed class AppSettings
     public static string SettingsPath =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CamEye", "settings.json");
 
-    /// <summary>Where NVR data lives (config.db + recordings). Override for tests / network shares.</summary>
+    /// <summary>Where NVR data lives (recordings, thumbnails, clips). Override for tests / network shares.</summary>
     public string StorageDir { get; set; } = "";
 
     /// <summary>"ffmpeg" if on PATH, else absolute path to ffmpeg.exe.</summary>
     public string FfmpegPath { get; set; } = "";
 
-    /// <summary>Path to yolov10n.onnx. Empty if not configured.</summary>
+    /// <summary>Path to yolov5n.onnx. Empty if not configured.</summary>
     public string ModelPath { get; set; } = "";
 
     /// <summary>Recording segment length in seconds.</summary>
@@ -49,7 +49,7 @@ public sealed class AppSettings
     /// <summary>Re-encode video at record time? ON = re-encode; OFF (default) = stream copy.</summary>
     public bool ReencodeVideo { get; set; }
 
-    /// <summary>WebSocket preview frame rate per camera (browser fluidity vs CPU/bandwidth).</summary>
+    /// <summary>Frame rate of the live preview and of playback (fluidity vs CPU).</summary>
     public int PreviewFps { get; set; } = 8;
 
     /// <summary>CPU threads ONNX Runtime uses for inference. 0 (default) = use the host default.</summary>
