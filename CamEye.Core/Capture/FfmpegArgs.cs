@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Text.RegularExpressions;
 
 namespace CamEye.Core.Capture;
@@ -68,7 +69,7 @@ public static class FfmpegArgs
         string help;
         try
         {
-            var psi = new System.Diagnostics.ProcessStartInfo(ffmpeg)
+            var psi = new ProcessStartInfo(ffmpeg)
             {
                 RedirectStandardOutput = true, RedirectStandardError = true,
                 UseShellExecute = false, CreateNoWindow = true,
@@ -76,7 +77,7 @@ public static class FfmpegArgs
             psi.ArgumentList.Add("-hide_banner");
             psi.ArgumentList.Add("-h");
             psi.ArgumentList.Add("full");
-            using var p = System.Diagnostics.Process.Start(psi);
+            using var p = Process.Start(psi);
             if (p is null) return null;
             // Stdout is read to the end before waiting, so a full pipe cannot deadlock the child.
             // Stderr is redirected but never read.

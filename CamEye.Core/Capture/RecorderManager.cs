@@ -15,7 +15,7 @@ public sealed class RecorderManager : IDisposable
 {
     public string FfmpegInfo { get; private set; } = "";
 
-    private readonly CamEye.Core.Storage.Database _db;
+    private readonly Database _db;
     private readonly AppSettings _settings;
     private readonly object _lock = new();
     private readonly Dictionary<long, SegmentRecorder> _recorders = new();
@@ -30,7 +30,7 @@ public sealed class RecorderManager : IDisposable
     public event Action<CameraStatus>? StatusChanged;
     public event Action<DetectionEvent>? DetectionRaised;
 
-    public RecorderManager(CamEye.Core.Storage.Database db, AppSettings settings)
+    public RecorderManager(Database db, AppSettings settings)
     {
         _db = db;
         _settings = settings;
