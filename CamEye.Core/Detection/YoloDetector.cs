@@ -11,10 +11,7 @@ namespace CamEye.Core.Detection;
 /// </summary>
 public sealed class YoloDetector : IDisposable
 {
-    /// <summary>
-    /// Model input edge in pixels; the channel-plane offsets 409600 and 819200 below are 640*640
-    /// and 2*640*640, so changing this size means changing them too.
-    /// </summary>
+    /// <summary>Model input edge in pixels.</summary>
     public const int InputSize = 640;
     private const float LetterboxFill = 114f;
 
@@ -74,8 +71,8 @@ public sealed class YoloDetector : IDisposable
                 // Source bytes are B,G,R, so offset +2 (red) goes into plane 0; the tensor is
                 // planar RGB with raw 0..255 values that are not normalised.
                 input[o] = bgr24[p00 * 3 + 2] * w00 + bgr24[p10 * 3 + 2] * w10 + bgr24[p01 * 3 + 2] * w01 + bgr24[p11 * 3 + 2] * w11;
-                input[409600 + o] = bgr24[p00 * 3 + 1] * w00 + bgr24[p10 * 3 + 1] * w10 + bgr24[p01 * 3 + 1] * w01 + bgr24[p11 * 3 + 1] * w11;
-                input[819200 + o] = bgr24[p00 * 3] * w00 + bgr24[p10 * 3] * w10 + bgr24[p01 * 3] * w01 + bgr24[p11 * 3] * w11;
+                input[InputSize * InputSize + o] = bgr24[p00 * 3 + 1] * w00 + bgr24[p10 * 3 + 1] * w10 + bgr24[p01 * 3 + 1] * w01 + bgr24[p11 * 3 + 1] * w11;
+                input[2 * InputSize * InputSize + o] = bgr24[p00 * 3] * w00 + bgr24[p10 * 3] * w10 + bgr24[p01 * 3] * w01 + bgr24[p11 * 3] * w11;
             }
         }
 
