@@ -8,7 +8,7 @@ public static class FfmpegArgs
     // RTSP reads must always carry an I/O timeout so a dead camera can't hang
     // ffmpeg (and the UI thread waiting on it). 10 s is ample for handshake on a
     // LAN/WAN yet short enough that Cancel/reconnect stay responsive.
-    private const string TimeoutMicroseconds = "10000000";
+    internal const string TimeoutMicroseconds = "10000000";
 
     public static bool IsRtsp(string url) =>
         url.StartsWith("rtsp://", StringComparison.OrdinalIgnoreCase) ||

@@ -311,7 +311,7 @@ public sealed class SegmentRecorder : IDisposable
 
     private void Status(string s) => StatusChanged?.Invoke(s);
 
-    private (int w, int h) ProbeSize(string url, string transport, string timeoutFlag)
+    private (int w, int h) ProbeSize(string url, string transport, string? timeoutFlag)
     {
         try
         {
@@ -327,7 +327,7 @@ public sealed class SegmentRecorder : IDisposable
             if (FfmpegArgs.IsRtsp(url))
             {
                 psi.ArgumentList.Add("-rtsp_transport"); psi.ArgumentList.Add(transport == "udp" ? "udp" : "tcp");
-                if (timeoutFlag is not null) { psi.ArgumentList.Add(timeoutFlag); psi.ArgumentList.Add("10000000"); }
+                if (timeoutFlag is not null) { psi.ArgumentList.Add(timeoutFlag); psi.ArgumentList.Add(FfmpegArgs.TimeoutMicroseconds); }
             }
             psi.ArgumentList.Add("-select_streams"); psi.ArgumentList.Add("v:0");
             psi.ArgumentList.Add("-show_entries"); psi.ArgumentList.Add("stream=width,height");
