@@ -8,7 +8,7 @@ namespace CamEye.App.Views;
 
 /// <summary>
 /// Edits a camera draft; closes with the edited copy on Save, or null on Cancel. Test probes the
-/// stream with ffprobe (the import wizard's StreamProbe).
+/// stream with ffprobe (StreamProbe).
 /// </summary>
 public partial class AddCameraWindow : Window
 {

@@ -404,7 +404,7 @@ public sealed class SegmentRecorder : IDisposable
     }
 }
 
-/// <summary>Short-lived RTSP reachability probe used by the import wizard.</summary>
+/// <summary>Short-lived RTSP reachability probe used by the Add camera dialog's Test button.</summary>
 public static class StreamProbe
 {
     /// <summary>True if ffprobe can open the stream quickly, false otherwise. null if ffprobe is unavailable.</summary>
