@@ -14,10 +14,10 @@ public sealed partial class RecordingsViewModel : ObservableObject
     private readonly AppServices _svc;
     private readonly MainWindowViewModel _owner;
 
-    public ObservableCollection<CameraFilter> Cameras { get; } = new();
+    public ObservableCollection<CamEyeFilter> Cameras { get; } = new();
     public ObservableCollection<RecordingItemViewModel> Items { get; } = new();
 
-    [ObservableProperty] private CameraFilter? _selectedCamera;
+    [ObservableProperty] private CamEyeFilter? _selectedCamera;
     [ObservableProperty] private DateTimeOffset? _fromDate;
     [ObservableProperty] private DateTimeOffset? _toDate;
     [ObservableProperty] private string _summary = "";
@@ -36,9 +36,9 @@ public sealed partial class RecordingsViewModel : ObservableObject
         var prevId = SelectedCamera?.Id;
         Cameras.Clear();
         // The null-Id entry is always at index 0 and means no camera filter.
-        Cameras.Add(new CameraFilter(null, "All cameras"));
+        Cameras.Add(new CamEyeFilter(null, "All cameras"));
         foreach (var cam in _svc.Db.ListCameras())
-            Cameras.Add(new CameraFilter(cam.Id, cam.Name));
+            Cameras.Add(new CamEyeFilter(cam.Id, cam.Name));
         SelectedCamera = Cameras.FirstOrDefault(c => c.Id == prevId) ?? Cameras[0];
 
         // ??= keeps a range the user already picked; only the first refresh gets the default of

@@ -28,12 +28,12 @@ public sealed partial class SearchViewModel : ObservableObject
 
     public IReadOnlyList<string> Classes { get; } = [Any, .. CocoClasses.Tracked];
     public IReadOnlyList<string> Colors { get; } = [Any, .. ColorClassifier.Names];
-    public ObservableCollection<CameraFilter> Cameras { get; } = new();
+    public ObservableCollection<CamEyeFilter> Cameras { get; } = new();
     public ObservableCollection<SearchHitViewModel> Results { get; } = new();
 
     [ObservableProperty] private string _selectedClass = Any;
     [ObservableProperty] private string _selectedColor = Any;
-    [ObservableProperty] private CameraFilter? _selectedCamera;
+    [ObservableProperty] private CamEyeFilter? _selectedCamera;
     [ObservableProperty] private DateTimeOffset? _fromDate;
     [ObservableProperty] private DateTimeOffset? _toDate;
     [ObservableProperty] private double _minConfidence;
@@ -57,9 +57,9 @@ public sealed partial class SearchViewModel : ObservableObject
         var prevId = SelectedCamera?.Id;
         Cameras.Clear();
         // The null-Id entry is always at index 0 and means no camera filter.
-        Cameras.Add(new CameraFilter(null, "All cameras"));
+        Cameras.Add(new CamEyeFilter(null, "All cameras"));
         foreach (var cam in _svc.Db.ListCameras())
-            Cameras.Add(new CameraFilter(cam.Id, cam.Name));
+            Cameras.Add(new CamEyeFilter(cam.Id, cam.Name));
         SelectedCamera = Cameras.FirstOrDefault(c => c.Id == prevId) ?? Cameras[0];
     }
 

@@ -1,6 +1,6 @@
 namespace CamEye.App.ViewModels;
 
-public sealed record CameraFilter(long? Id, string Label)
+public sealed record CamEyeFilter(long? Id, string Label)
 {
     /// <summary>
     /// The dropdown shows Label as the entry text.
